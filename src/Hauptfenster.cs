@@ -53,11 +53,8 @@ namespace PelviMex.Installer
             installieren.Click += Installieren;
             abbrechen.Text = "Abbrechen";
             abbrechen.SetBounds(448, 380, 100, 28);
-            abbrechen.Click += delegate
-            {
-                if (abbruch != null) abbruch.Cancel();
-                else Close();
-            };
+            // Während einer Installation bricht Schließen sie ab (OnFormClosing), sonst schließt es das Fenster.
+            abbrechen.Click += delegate { Close(); };
             Controls.AddRange(new Control[] { zielText, zielFeld, durchsuchen, modellHaken, desktopHaken,
                                               protokollFeld, installieren, abbrechen });
             AcceptButton = installieren;
