@@ -253,11 +253,14 @@ namespace PelviMex.Installer
                         if (p.MainModule.FileName.StartsWith(praefix, StringComparison.OrdinalIgnoreCase))
                         {
                             laufende.Add(p);
+                            continue;
                         }
                     }
                     catch
                     {
                     }
+                    // Only the returned processes are the caller's to dispose.
+                    p.Dispose();
                 }
             }
             return laufende;
