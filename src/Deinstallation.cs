@@ -39,8 +39,8 @@ namespace PelviMex.Installer
             // Verknüpfungen – aber nur, wenn sie auch nach hier zeigen
             string[] verknuepfungen =
             {
-                Path.Combine(K.Startmenue(), "PelviMex Spracherkennung SI 2026.lnk"),
-                Path.Combine(K.Desktop(), "PelviMex Spracherkennung SI 2026.lnk"),
+                Path.Combine(Konstanten.Startmenue(), "PelviMex Spracherkennung SI 2026.lnk"),
+                Path.Combine(Konstanten.Desktop(), "PelviMex Spracherkennung SI 2026.lnk"),
             };
             foreach (string v in verknuepfungen)
             {
@@ -56,8 +56,8 @@ namespace PelviMex.Installer
             {
                 // The Start menu folder is removed only when empty, so foreign entries in it
                 // survive.
-                if (Directory.Exists(K.Startmenue()) && Directory.GetFileSystemEntries(K.Startmenue()).Length == 0)
-                    Directory.Delete(K.Startmenue());
+                if (Directory.Exists(Konstanten.Startmenue()) && Directory.GetFileSystemEntries(Konstanten.Startmenue()).Length == 0)
+                    Directory.Delete(Konstanten.Startmenue());
             }
             catch { }
 
@@ -110,7 +110,7 @@ namespace PelviMex.Installer
                 // outside the program folder.
                 foreach (string modell in new[] { "large-v3", "large-v3-turbo", "small" })
                 {
-                    string ordner = K.ModellOrdner(modell);
+                    string ordner = Konstanten.ModellOrdner(modell);
                     if (Directory.Exists(ordner))
                     {
                         Dateien.OrdnerLoeschen(ordner);

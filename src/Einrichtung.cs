@@ -26,7 +26,7 @@ namespace PelviMex.Installer
         /// <summary>Lädt den Python-Installer in den Temp-Ordner und gibt den Pfad der geprüften Datei zurück.</summary>
         public string PythonLaden()
         {
-            return Laden(K.PyUrl, Path.Combine(Path.GetTempPath(), K.PyDatei), K.PyGroesse, K.PySha256);
+            return Laden(Konstanten.PyUrl, Path.Combine(Path.GetTempPath(), Konstanten.PyDatei), Konstanten.PyGroesse, Konstanten.PySha256);
         }
 
         /// <summary>
@@ -137,7 +137,7 @@ namespace PelviMex.Installer
             // 4. Das Erkennungsmodell
             if (wahl.ModellLaden)
             {
-                Protokoll.Schreiben("Erkennungsmodell laden: " + K.ModellOrdner("large-v3"));
+                Protokoll.Schreiben("Erkennungsmodell laden: " + Konstanten.ModellOrdner("large-v3"));
                 MussGelingen(Prozess.Starten(venvPython, "-c \"import faster_whisper; faster_whisper.download_model('large-v3')\"",
                                              ziel, true, abbruch, null),
                              "Das Erkennungsmodell ließ sich nicht laden");
@@ -151,14 +151,14 @@ namespace PelviMex.Installer
             abbruch.ThrowIfCancellationRequested();
 
             // 6. Die Verknüpfungen; eine, die nicht geht, hält die Einrichtung nicht auf
-            string[] orte = wahl.Desktop ? new[] { K.Startmenue(), K.Desktop() } : new[] { K.Startmenue() };
+            string[] orte = wahl.Desktop ? new[] { Konstanten.Startmenue(), Konstanten.Desktop() } : new[] { Konstanten.Startmenue() };
             foreach (string ort in orte)
             {
-                string datei = Path.Combine(ort, K.Verknuepfung);
+                string datei = Path.Combine(ort, Konstanten.Verknuepfung);
                 try
                 {
                     Directory.CreateDirectory(ort);
-                    Dateien.Verknuepfung(datei, Path.Combine(scripts, "pythonw.exe"), "-m pelvimex_si", ziel, deinstallieren, K.Titel);
+                    Dateien.Verknuepfung(datei, Path.Combine(scripts, "pythonw.exe"), "-m pelvimex_si", ziel, deinstallieren, Konstanten.Titel);
                     Protokoll.Schreiben("Verknüpfung angelegt: " + datei);
                 }
                 catch (Exception fehler)
@@ -169,12 +169,12 @@ namespace PelviMex.Installer
             abbruch.ThrowIfCancellationRequested();
 
             // 7. Der Eintrag unter „Installierte Apps“
-            using (RegistryKey schluessel = Registry.CurrentUser.CreateSubKey(K.DeinstallSchluessel))
+            using (RegistryKey schluessel = Registry.CurrentUser.CreateSubKey(Konstanten.DeinstallSchluessel))
             {
-                schluessel.SetValue("DisplayName", K.Titel);
-                schluessel.SetValue("DisplayVersion", K.Version);
-                schluessel.SetValue("Publisher", K.Firma);
-                schluessel.SetValue("URLInfoAbout", K.Webseite);
+                schluessel.SetValue("DisplayName", Konstanten.Titel);
+                schluessel.SetValue("DisplayVersion", Konstanten.Version);
+                schluessel.SetValue("Publisher", Konstanten.Firma);
+                schluessel.SetValue("URLInfoAbout", Konstanten.Webseite);
                 schluessel.SetValue("InstallLocation", ziel);
                 schluessel.SetValue("DisplayIcon", deinstallieren);
                 schluessel.SetValue("UninstallString", "\"" + deinstallieren + "\"");

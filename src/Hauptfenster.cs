@@ -23,7 +23,7 @@ namespace PelviMex.Installer
         public Hauptfenster(Wahl wahl)
         {
             this.wahl = wahl;
-            Text = K.Titel;
+            Text = Konstanten.Titel;
             Icon = Dateien.Symbol(32);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
@@ -138,7 +138,7 @@ namespace PelviMex.Installer
 
         private void Meldung(string text, MessageBoxIcon art)
         {
-            MessageBox.Show(this, text, K.Titel, MessageBoxButtons.OK, art);
+            MessageBox.Show(this, text, Konstanten.Titel, MessageBoxButtons.OK, art);
         }
 
         // Schließen während der Installation bricht sie ab; das Fenster bleibt für die Meldung offen.

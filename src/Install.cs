@@ -13,7 +13,7 @@ namespace PelviMex.Installer
     // ---------------------------------------------------------------------
     // Konstanten
     // ---------------------------------------------------------------------
-    internal static class K
+    internal static class Konstanten
     {
         public const string Name = "pelvimex-spracherkennung-SI-2026";
         public const string Titel = "PelviMex Spracherkennung SI 2026";
@@ -96,7 +96,7 @@ namespace PelviMex.Installer
             catch
             {
             }
-            Schreiben(titel + " - Version " + K.Version + " - " + DateTime.Now.ToString("dd.MM.yyyy"));
+            Schreiben(titel + " - Version " + Konstanten.Version + " - " + DateTime.Now.ToString("dd.MM.yyyy"));
         }
 
         public static void Schreiben(string text)
@@ -273,7 +273,7 @@ namespace PelviMex.Installer
         /// Each new choice starts with the default target, with the model download and the desktop
         /// shortcut switched on.
         /// </summary>
-        public string Ziel = K.StandardZiel();
+        public string Ziel = Konstanten.StandardZiel();
         public bool ModellLaden = true;
         public bool Desktop = true;
     }
