@@ -8,14 +8,12 @@ namespace PelviMex.Installer
     // Das Entfernen des Programms
     internal static class Deinstallation
     {
-        private const string RegistrierungUnterpfad = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\pelvimex-spracherkennung-SI-2026";
-
         /// <summary>Der Ordner, den die Registrierung unter „Installierte Apps“ als Programmordner führt.</summary>
         public static string InstallierterOrdner()
         {
             try
             {
-                using (RegistryKey schluessel = Registry.CurrentUser.OpenSubKey(RegistrierungUnterpfad))
+                using (RegistryKey schluessel = Registry.CurrentUser.OpenSubKey(Konstanten.DeinstallSchluessel))
                 {
                     if (schluessel != null)
                     {
@@ -39,8 +37,8 @@ namespace PelviMex.Installer
             // Verknüpfungen – aber nur, wenn sie auch nach hier zeigen
             string[] verknuepfungen =
             {
-                Path.Combine(Konstanten.Startmenue(), "PelviMex Spracherkennung SI 2026.lnk"),
-                Path.Combine(Konstanten.Desktop(), "PelviMex Spracherkennung SI 2026.lnk"),
+                Path.Combine(Konstanten.Startmenue(), Konstanten.Verknuepfung),
+                Path.Combine(Konstanten.Desktop(), Konstanten.Verknuepfung),
             };
             foreach (string v in verknuepfungen)
             {
@@ -70,7 +68,7 @@ namespace PelviMex.Installer
                 string a = Path.GetFullPath(eingetragen).TrimEnd('\\');
                 if (string.Equals(a, Path.GetFullPath(ziel).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                 {
-                    Registry.CurrentUser.DeleteSubKeyTree(RegistrierungUnterpfad, false);
+                    Registry.CurrentUser.DeleteSubKeyTree(Konstanten.DeinstallSchluessel, false);
                     Protokoll.Schreiben("Eintrag unter „Installierte Apps“ entfernt.");
                 }
             }

@@ -155,7 +155,7 @@ namespace PelviMex.Installer
                 {
                     MessageBox.Show(
                         "Die PelviMex Spracherkennung SI 2026 ist auf diesem Rechner nicht installiert.",
-                        "PelviMex Spracherkennung SI 2026", MessageBoxButtons.OK,
+                        Konstanten.Titel, MessageBoxButtons.OK,
                         MessageBoxIcon.Information);
                 }
                 // Exit codes: 0 success, 1 failure, 2 not installed, 3 cancelled by the user.
@@ -233,7 +233,7 @@ namespace PelviMex.Installer
                     var antwort = MessageBox.Show(
                         "Die Spracherkennung läuft gerade. Bitte ihr Fenster " +
                         "schließen und dann auf OK klicken.",
-                        "PelviMex Spracherkennung SI 2026",
+                        Konstanten.Titel,
                         MessageBoxButtons.OKCancel, MessageBoxIcon.Information);
                     if (antwort != DialogResult.OK)
                     {
@@ -263,7 +263,7 @@ namespace PelviMex.Installer
                         (daten ? "" : "\r\n\r\nIhr Wörterbuch und Ihre " +
                             "Einstellungen liegen weiterhin in:\r\n" +
                             Path.Combine(aus, "daten")),
-                        "PelviMex Spracherkennung SI 2026", MessageBoxButtons.OK,
+                        Konstanten.Titel, MessageBoxButtons.OK,
                         MessageBoxIcon.Information);
                 }
                 return 0;
@@ -275,7 +275,7 @@ namespace PelviMex.Installer
                 {
                     MessageBox.Show(
                         "Die Deinstallation ist nicht vollständig gelungen:" +
-                        "\r\n\r\n" + fehler.Message, "PelviMex Spracherkennung SI 2026",
+                        "\r\n\r\n" + fehler.Message, Konstanten.Titel,
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
                 return 1;
