@@ -65,8 +65,7 @@ namespace PelviMex.Installer
             {
                 // The registry entry is removed only if it names this very folder; paths are
                 // compared normalized and case-insensitively, since Windows paths ignore case.
-                string a = Path.GetFullPath(eingetragen).TrimEnd('\\');
-                if (string.Equals(a, Path.GetFullPath(ziel).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(Path.GetFullPath(eingetragen).TrimEnd('\\'), Path.GetFullPath(ziel).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                 {
                     Registry.CurrentUser.DeleteSubKeyTree(Konstanten.DeinstallSchluessel, false);
                     Protokoll.Schreiben("Eintrag unter „Installierte Apps“ entfernt.");
@@ -74,10 +73,10 @@ namespace PelviMex.Installer
             }
 
             // Der Datenordner im Programmordner
-            string eigenerOrdner = Path.Combine(ziel, "daten");
+            string datenOrdner = Path.Combine(ziel, "daten");
             // Data is kept only when requested and actually present; otherwise the "daten" folder
             // is deleted like every other subfolder.
-            bool dieDatenBleiben = !datenLoeschen && Directory.Exists(eigenerOrdner); // Wörterbuch und Einstellungen auf Wunsch behalten
+            bool dieDatenBleiben = !datenLoeschen && Directory.Exists(datenOrdner); // Wörterbuch und Einstellungen auf Wunsch behalten
 
             // Alles im Programmordner, außer dem Datenordner, wenn er bleibt
             foreach (string ordner in Directory.GetDirectories(ziel))
@@ -95,7 +94,7 @@ namespace PelviMex.Installer
                 catch { } // die laufende Deinstallationsdatei entfernt Nachraeumen
             }
             Protokoll.Schreiben(dieDatenBleiben
-                ? "Programm gelöscht. Wörterbuch und Einstellungen bleiben in: " + eigenerOrdner
+                ? "Programm gelöscht. Wörterbuch und Einstellungen bleiben in: " + datenOrdner
                 : "Programm samt Wörterbuch und Einstellungen gelöscht.");
 
             // Die leeren Ordner und die Deinstallationsdatei selbst
@@ -125,11 +124,11 @@ namespace PelviMex.Installer
         {
             try
             {
-                string uebergeben = Path.Combine(ziel, "Deinstallieren.exe");
+                string deinstallDatei = Path.Combine(ziel, "Deinstallieren.exe");
                 // Pinging four times waits about three seconds so the running uninstaller can exit
                 // and release its own file before del runs.
                 var befehl = new System.Text.StringBuilder("/c ping -n 4 127.0.0.1 >nul");
-                befehl.Append(" & del /f /q \"" + uebergeben + "\"");
+                befehl.Append(" & del /f /q \"" + deinstallDatei + "\"");
                 // rd without /s removes the folder only if it is empty, so a kept data folder
                 // survives.
                 befehl.Append(" & rd \"" + ziel + "\"");

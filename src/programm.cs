@@ -164,7 +164,7 @@ namespace PelviMex.Installer
             aus = Path.GetFullPath(aus).TrimEnd('\\');
 
             // The trailing backslash keeps a sibling folder sharing the same prefix from counting
-            // as inside; the trim on line 153 is what makes this prefix exact.
+            // as inside; the trim above is what makes this prefix exact.
             if (eigenePfad.StartsWith(aus + "\\",
                 StringComparison.OrdinalIgnoreCase))
             {
